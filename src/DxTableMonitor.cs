@@ -29,7 +29,8 @@ namespace Autodesk.AutoCAD.DataExtraction
 	{
 		/// <summary>
 		/// m_bExtractionNeeded is set before ExtractData runs and cleared only when extraction
-		/// finishes, so a failed extraction leaves it set and later change events are ignored.
+		/// finishes, so a failed extraction stays pending: later change events are ignored and the
+		/// document's idle timer retries it.
 		/// </summary>
 		private bool m_bDeleted, m_bEnabled, m_bPartiallyEnabled, m_bExtractionNeeded;
 		private DxDocument m_document;
@@ -207,6 +208,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 			if (!m_bExtractionNeeded)
 			{
 				m_bExtractionNeeded = true;
+				m_document.PendingExtractions++;
 				ExtractData();
 
 				// The document is told of the change even when extraction failed.

@@ -27,7 +27,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 BlockReference br = component as BlockReference;
                 if (!br.Name.StartsWith("*T"))
                 {
-                    string name = DxUtil.GetHumanReadableBlockName(br);
+                    string name = Util.GetHumanReadableBlockName(br);
                     return BlockReferenceTypeDescriptor.GetKeyName(name);
                 }
             }

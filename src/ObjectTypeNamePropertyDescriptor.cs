@@ -43,7 +43,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 // localized type name below.
                 if (!br.Name.StartsWith("*T"))
                 {
-                    string name = DxUtil.GetHumanReadableBlockName(br);
+                    string name = Util.GetHumanReadableBlockName(br);
                     //remove the parent path in the case of xrefs
                     if (name.Contains("|"))
                         name = name.Substring(name.LastIndexOf('|') + 1);

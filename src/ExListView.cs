@@ -1,0 +1,11 @@
+using System.Windows.Forms;
+
+namespace Autodesk.AutoCAD.DataExtraction
+{
+	/// <summary>
+	/// The list view that holds ExColumnHeader columns.
+	/// </summary>
+	public class ExListView : ListView
+	{
+	}
+}
