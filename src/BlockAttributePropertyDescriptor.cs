@@ -51,8 +51,12 @@ namespace Autodesk.AutoCAD.DataExtraction
                 List<string> tags = new List<string>(attcol.Count);
                 foreach (ObjectId attId in attcol)
                 {
-                    // Unlike the provider, erased or invalid ids are not skipped here, so the
-                    // suffix numbering can only match when no such attributes are present.
+                    // Erased or invalid ids are skipped as the provider skips them, so the
+                    // suffix numbering matches the provider's.
+                    if (attId.IsValid == false || attId.IsErased ||
+                        attId.IsEffectivelyErased == true)
+                        continue;
+
                     AttributeReference attref = trans.GetObject(attId) as
                         AttributeReference;
 

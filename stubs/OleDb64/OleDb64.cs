@@ -43,13 +43,13 @@ namespace Autodesk.AutoCAD.OleDb64
             m_conn = new SqliteConnection(sqlite.ToString());
         }
 
-        public ConnectionState State => m_conn.State;
+        public ConnectionState State { get { return m_conn.State; } }
 
-        internal SqliteConnection Connection => m_conn;
+        internal SqliteConnection Connection { get { return m_conn; } }
 
-        internal List<OleDbDataReader> Readers => m_readers;
+        internal List<OleDbDataReader> Readers { get { return m_readers; } }
 
-        public void Open() => m_conn.Open();
+        public void Open() { m_conn.Open(); }
 
         /// <summary>
         /// Closes the readers left open too, so that they hold no lock on the file.
@@ -67,7 +67,7 @@ namespace Autodesk.AutoCAD.OleDb64
             m_conn.Dispose();
         }
 
-        public OleDbCommand CreateCommand() => new OleDbCommand(null, this);
+        public OleDbCommand CreateCommand() { return new OleDbCommand(null, this); }
 
         /// <summary>
         /// The user tables, one TABLE_NAME row each, whatever the schema and restrictions.
@@ -112,9 +112,9 @@ namespace Autodesk.AutoCAD.OleDb64
 
         public CommandType CommandType { get; set; }
 
-        public OleDbParameterCollection Parameters => m_params;
+        public OleDbParameterCollection Parameters { get { return m_params; } }
 
-        public OleDbDataReader ExecuteReader() => new OleDbDataReader(Build(), m_conn);
+        public OleDbDataReader ExecuteReader() { return new OleDbDataReader(Build(), m_conn); }
 
         /// <summary>
         /// Returns the number of rows changed.
@@ -157,11 +157,11 @@ namespace Autodesk.AutoCAD.OleDb64
             return parameter;
         }
 
-        public OleDbParameter Add(string name, OleDbType type) => Add(new OleDbParameter(name, type));
+        public OleDbParameter Add(string name, OleDbType type) { return Add(new OleDbParameter(name, type)); }
 
-        internal int Count => m_list.Count;
+        internal int Count { get { return m_list.Count; } }
 
-        internal OleDbParameter this[int index] => m_list[index];
+        internal OleDbParameter this[int index] { get { return m_list[index]; } }
     }
 
     /// <summary>
@@ -208,7 +208,7 @@ namespace Autodesk.AutoCAD.OleDb64
             m_conn.Readers.Add(this);
         }
 
-        public bool Read() => m_reader.Read();
+        public bool Read() { return m_reader.Read(); }
 
         public object this[string name]
         {
