@@ -7,7 +7,7 @@ using System.ComponentModel;
 
 namespace Autodesk.AutoCAD.ComponentModel
 {
-    public enum UnitType { Unitless, Distance, Angle, Area, Volume, AngleNotTransformed }
+    public enum UnitType { Unitless, Distance, Area, AngleNotTransformed }
 
     public class UnitTypeAttribute : Attribute
     {

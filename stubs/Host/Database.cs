@@ -14,7 +14,7 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead, ForWrite, ForNotify }
+    public enum OpenMode { ForRead, ForWrite }
 
     [Serializable]
     public struct Handle
@@ -364,19 +364,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     doc.OnCommitted(changed);
         }
 
-        public void Abort()
+        public void Dispose()
         {
+            if (m_ended)
+                return;
             End();
             foreach (KeyValuePair<DBObject, byte[]> pair in m_snapshots)
                 Database.Restore(pair.Key, pair.Value);
             foreach (DBObject obj in m_added)
                 obj.Database.RemoveObject(obj);
-        }
-
-        public void Dispose()
-        {
-            if (!m_ended)
-                Abort();
         }
 
         private void End()

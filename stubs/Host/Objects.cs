@@ -12,12 +12,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         Text = 1,
         Int16 = 70,
-        ExtendedDataAsciiString = 1000,
         ExtendedDataRegAppName = 1001,
         ExtendedDataHandle = 1005
     }
 
-    public enum DuplicateRecordCloning { Ignore, Replace }
+    public enum DuplicateRecordCloning { Ignore }
 
     public enum ContentType { NoneContent, BlockContent, MTextContent }
 
