@@ -173,8 +173,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 foreach (DBObject obj in changed)
                 {
                     bool hit = obj is BlockReference && monitor.Value.Contains(((BlockReference)obj).BlockTableRecord);
-                    for (ObjectId id = obj.ObjectId; !hit && !id.IsNull; id = id.IsValid ? ((DBObject)id.Target).OwnerId : ObjectId.Null)
-                        hit = monitor.Value.Contains(id);
+                    for (DBObject owner = obj; !hit && owner != null; owner = owner.OwnerId.Target)
+                        hit = monitor.Value.Contains(owner.ObjectId);
                     if (hit)
                     {
                         AcDxNotifyHost.Call(monitor.Key);

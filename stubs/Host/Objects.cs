@@ -394,19 +394,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             get
             {
-                foreach (ObjectId id in m_records)
-                    if (!id.IsErased && string.Equals(((SymbolTableRecord)id.Target).Name, name, StringComparison.OrdinalIgnoreCase))
-                        return id;
-                throw new Runtime.Exception(ErrorStatus.KeyNotFound);
+                ObjectId id = Find(name);
+                if (id.IsNull)
+                    throw new Runtime.Exception(ErrorStatus.KeyNotFound);
+                return id;
             }
         }
 
-        public bool Has(string name)
+        public bool Has(string name) { return !Find(name).IsNull; }
+
+        private ObjectId Find(string name)
         {
             foreach (ObjectId id in m_records)
                 if (!id.IsErased && string.Equals(((SymbolTableRecord)id.Target).Name, name, StringComparison.OrdinalIgnoreCase))
-                    return true;
-            return false;
+                    return id;
+            return ObjectId.Null;
         }
 
         public ObjectId Add(SymbolTableRecord record)
