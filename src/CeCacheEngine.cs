@@ -100,10 +100,11 @@ namespace Autodesk.AutoCAD.DataExtraction
         //Constructs the data provider object based on the type passed in.
         private void CreateDataProvider(TypeDescription td)
         {
-            if (td.Extractor == null)
-                return;
+            IDxDrawingDataExtractor extractor = td.Extractor;
+            if (extractor == null)
+                extractor = (IDxDrawingDataExtractor)Activator.CreateInstance(td.AssemblyName, td.TypeName).Unwrap();
 
-            m_dataProvider = new DxExtractorDataProvider(td.Extractor);
+            m_dataProvider = new DxExtractorDataProvider(extractor);
         }
 
         private ICeDataProvider m_dataProvider;

@@ -33,10 +33,10 @@ namespace Autodesk.AutoCAD.DataExtraction
 		{
 			DxDrawingList list = m_template.ExtractSettings.DrawingList;
 			foreach (IDxFileReference file in list.Files)
-				m_extractor.ExtractDataFromDrawing(file.ToString(), Tables[0], null, null);
+				m_extractor.ExtractDataFromDrawing(file.ToString(), true, Tables[0], null, null);
 			foreach (IDxFolder folder in list.Folders)
 				foreach (string file in Directory.GetFiles(folder.Folder.ToString(), "*.dwg"))
-					m_extractor.ExtractDataFromDrawing(file, Tables[0], null, null);
+					m_extractor.ExtractDataFromDrawing(file, true, Tables[0], null, null);
 
 			if (createReport)
 			{

@@ -136,7 +136,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 
             using (Transaction t = tm.StartTransaction())
             {
-                id = AddDxDataEntry(t, fr);
+                id = AddDxDataEntry(t, db, fr);
                 t.Commit();
             }
 
@@ -146,6 +146,12 @@ namespace Autodesk.AutoCAD.DataExtraction
         // Provide "custom" settings embedded within a drawing.
         public static ObjectId AddDxDataEntry(Transaction t, IDxFileReference fr)
         {
+            return AddDxDataEntry(t, Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.WorkingDatabase, fr);
+        }
+
+        // Provide "custom" settings embedded within the drawing db, which t belongs to.
+        public static ObjectId AddDxDataEntry(Transaction t, Database db, IDxFileReference fr)
+        {
             Xrecord data = new Xrecord();
 
             // If the reference can't be written, nothing is added to the drawing.
@@ -153,7 +159,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 return ObjectId.Null;
 
             // AcDataDictionary for Hacad by default.
-            ObjectId dataDictID = DxDataManager.GetDxDataDictionary(true);
+            ObjectId dataDictID = DxDataManager.GetDxDataDictionary(db, true);
 
             ObjectId id = ObjectId.Null;
 

@@ -119,7 +119,7 @@ namespace Autodesk.AutoCAD.DataExtraction
       DebugUtil.Assert(!m_bIdleHandlerAttached);
       // If the timer is still attached, the native side still holds the callback delegates.
       if (m_bIdleHandlerAttached == true)
-        acdxBlockReferenceMonitorDetach(m_doc.UnmanagedObject, m_tableWatcherHandler);
+        AttachTimer(false);
     }
 
 
@@ -436,11 +436,6 @@ namespace Autodesk.AutoCAD.DataExtraction
           ObjectIdCollection dxTableBlockRecordIds = new ObjectIdCollection();
           if (acdxGetBlockRecordIdsOfAcDbTables(m_doc.UnmanagedObject, dxTableBlockRecordIds.UnmanagedObject) > 0)
           {
-            // A successful call with no records means no tables exist, so null is returned and the
-            // erased-table ids gathered above are dropped.
-            if (dxTableBlockRecordIds.Count == 0)
-              return null;
-
             foreach (ObjectId dxTableBlockRecordId in dxTableBlockRecordIds)
             {
               using (BlockTableRecord btr = (BlockTableRecord) sts.GetObject(dxTableBlockRecordId))
@@ -521,6 +516,8 @@ namespace Autodesk.AutoCAD.DataExtraction
               continue;
             case DxTableMonitor.ExtractionStatus.esFinished:
               continue;
+            case DxTableMonitor.ExtractionStatus.esError:
+              continue; // Still pending: retried on the next tick.
             case DxTableMonitor.ExtractionStatus.esInterrupted:
               // Returning skips the dirty check and the notification; the remaining monitors are
               // retried on the next tick.

@@ -45,16 +45,16 @@ namespace Autodesk.AutoCAD.DataExtraction
 		}
 
 		/// <summary>
-		/// Extracts with the settings read from stream, writes the rows to s as DataTable XML with
-		/// its schema, rewound, and lists the drawing's xref files: at their saved path when that
-		/// file exists, else by name in folder.
+		/// Extracts from the file, even when the drawing is open, with the settings read from
+		/// stream, writes the rows to s as DataTable XML with its schema, rewound, and lists the
+		/// drawing's xref files: at their saved path when that file exists, else by name in folder.
 		/// </summary>
 		public void ExtractDataFromFile(out Stream s, string filename, Stream stream, out ArrayList xrefFiles, string folder)
 		{
 			DxDrawingDataExtractor extractor = new DxDrawingDataExtractor(DxExtractionSettings.LoadFromStream(stream, null));
 			DataTable table = extractor.CreateTable();
 			xrefFiles = new ArrayList();
-			extractor.ExtractDataFromDrawing(filename, table, xrefFiles, folder);
+			extractor.ExtractDataFromDrawing(filename, false, table, xrefFiles, folder);
 
 			s = new MemoryStream();
 			table.WriteXml(s, XmlWriteMode.WriteSchema);
@@ -76,13 +76,13 @@ namespace Autodesk.AutoCAD.DataExtraction
 		}
 
 		/// <summary>
-		/// Adds the drawing's rows to table: from the open document's database when the drawing is
-		/// open, so unsaved edits show, else from its file, which must exist. Adds the xref files
-		/// to xrefFiles unless it is null.
+		/// Adds the drawing's rows to table: with bOpenDrawing, from the open document's database
+		/// when the drawing is open, so unsaved edits show, else from its file, which must exist.
+		/// Adds the xref files to xrefFiles unless it is null.
 		/// </summary>
-		internal void ExtractDataFromDrawing(string filename, DataTable table, ArrayList xrefFiles, string folder)
+		internal void ExtractDataFromDrawing(string filename, bool bOpenDrawing, DataTable table, ArrayList xrefFiles, string folder)
 		{
-			Database db = Util.GetOpenDrawings()[Path.GetFullPath(filename).ToLower()] as Database;
+			Database db = bOpenDrawing ? Util.GetOpenDrawings()[Path.GetFullPath(filename).ToLower()] as Database : null;
 			bool bOpen = db != null;
 			if (!bOpen)
 			{

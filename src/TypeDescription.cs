@@ -44,8 +44,8 @@ namespace Autodesk.AutoCAD.DataExtraction
         { }
 
         /// <summary>
-        /// The extractor is not serialized, so it is null after deserialization and no data
-        /// provider is created from it.
+        /// The extractor is not serialized, so it is null after deserialization and the cache
+        /// engine creates the one that the names give.
         /// </summary>
         protected TypeDescription(SerializationInfo info, StreamingContext context)
         {

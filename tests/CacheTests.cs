@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.DataExtraction;
 using Autodesk.AutoCAD.OleDb64;
@@ -104,6 +105,8 @@ namespace Tests
                     DBDictionary nod = (DBDictionary)trans.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
                     Assert.Equal(nod.GetAt("ACAD_DXFILE"), trans.GetObject(id, OpenMode.ForRead).OwnerId);
                 }
+                Database other = TestHost.Drawing(null);
+                Assert.Same(other, DxDataManager.AddDxDataEntry(other, fr).Database);
 
                 Environment.CurrentDirectory = folder;
                 IDxExtractionSettings settings = DxDataManager.GetManager().LoadData(id);
@@ -160,12 +163,35 @@ namespace Tests
             string ignored = Read(engine.GetData(drawing, settings, Td(), true));
             Assert.Equal("100,250", Prices(ignored));
             Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(drawing), "AcadCache.db")));
+            // A description that only names the extractor, as after its serialization, makes one.
+            TypeDescription named = new TypeDescription { AssemblyName = typeof(DxDrawingDataExtractor).Assembly.FullName, TypeName = typeof(DxDrawingDataExtractor).FullName };
+            Assert.Equal(ignored, Read(new CeCacheEngine().GetData(drawing, settings, named, true)));
 
             string first = Read(engine.GetData(drawing, settings, Td()));
             Assert.Equal(ignored, first);
             Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(drawing), "AcadCache.db")));
             Assert.True(engine.IsCacheUpToDate(drawing, settings, out stale));
             Assert.Equal(first, Read(engine.GetData(drawing, settings)));
+        }
+
+        /// <summary>
+        /// An open drawing is cached from its file, without its unsaved edits.
+        /// </summary>
+        [Fact]
+        public void OpenDrawingIsCachedFromItsFile()
+        {
+            string drawing = Path.Combine(TestHost.Folder("/DXCACHE"), "D.DWG");
+            TestHost.Drawing(drawing, "5");
+            Document doc = Application.DocumentManager.Open(drawing);
+            try
+            {
+                TestHost.SetPrice(doc.Database, "55");
+                Assert.Equal("5", Prices(Read(CeCacheManager.GetCacheEngine().GetData(drawing, SettingsStream(drawing), Td()))));
+            }
+            finally
+            {
+                doc.CloseAndDiscard();
+            }
         }
 
         /// <summary>

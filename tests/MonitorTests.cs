@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -43,7 +44,7 @@ namespace Tests
             DxTableWrapper w = DxTableWrapper.Create(disabled);
             w.IsNotificationEnabled = false;
             w.SaveDxData(DxTableWrapper.DxTableSaveOptions.dxSaveHeader);
-            SetPrice(db, "7");
+            TestHost.SetPrice(db, "7");
             db.SaveAs(a);
 
             Document doc = Open(a, dx, out DxDocument dxdoc, out DxTableMonitor monitor);
@@ -71,7 +72,7 @@ namespace Tests
             DxApplication.App().DocChanged += handler;
             try
             {
-                SetPrice(doc.Database, "7");
+                TestHost.SetPrice(doc.Database, "7");
                 Assert.True(DxTableWrapper.Create(monitor.Table).IsDirty);
                 Assert.NotEqual(0, changed);
                 Assert.Equal(new object[] { monitor }, dxdoc.DirtyList(true).ToArray());
@@ -98,11 +99,11 @@ namespace Tests
             Document doc = OpenDx(out DxDocument dxdoc, out DxTableMonitor monitor);
             try
             {
-                SetPrice(doc.Database, "100");
+                TestHost.SetPrice(doc.Database, "100");
                 Assert.False(monitor.IsDirty);
-                SetPrice(doc.Database, "7");
+                TestHost.SetPrice(doc.Database, "7");
                 Assert.True(monitor.IsDirty);
-                SetPrice(doc.Database, "100");
+                TestHost.SetPrice(doc.Database, "100");
                 Assert.False(monitor.IsDirty);
                 Assert.False(DxTableWrapper.Create(monitor.Table).IsDirty);
             }
@@ -124,7 +125,7 @@ namespace Tests
             {
                 monitor.DxTable.IsNotificationActive = false;
                 monitor.DxTable.SaveDxData(DxTableWrapper.DxTableSaveOptions.dxSaveHeader);
-                SetPrice(doc.Database, "7");
+                TestHost.SetPrice(doc.Database, "7");
                 dxdoc.RefreshTableMonitors();
                 Assert.False(monitor.IsDirty);
 
@@ -155,7 +156,7 @@ namespace Tests
             {
                 Assert.True(monitor.PartiallyEnabled);
                 Assert.False(monitor.Enabled);
-                SetPrice(doc.Database, "7");
+                TestHost.SetPrice(doc.Database, "7");
                 Assert.False(monitor.IsDirty);
 
                 TestHost.Drawing(b, "6");
@@ -181,13 +182,21 @@ namespace Tests
                 Erase(doc.Database, monitor.Table, true);
                 Assert.True(monitor.IsDeleted);
                 Assert.False(dxdoc.HasTables);
-                SetPrice(doc.Database, "7");
+                TestHost.SetPrice(doc.Database, "7");
                 Assert.False(monitor.IsDirty);
 
                 Erase(doc.Database, monitor.Table, false);
                 Assert.False(monitor.IsDeleted);
                 Assert.True(dxdoc.HasTables);
                 Assert.True(monitor.IsDirty);
+
+                // The watcher rebuilt while the table is erased still watches it.
+                Erase(doc.Database, monitor.Table, true);
+                dxdoc.Reset();
+                TestHost.SetPrice(doc.Database, "100");
+                Erase(doc.Database, monitor.Table, false);
+                Assert.True(dxdoc.HasTables);
+                Assert.False(monitor.IsDirty);
             }
             finally
             {
@@ -251,8 +260,19 @@ namespace Tests
             try
             {
                 Assert.Equal(1, dxdoc.PendingExtractions);
-                Application.RunIdle();
+                TextWriter error = Console.Error;
+                StringWriter asserts = new StringWriter();
+                Console.SetError(asserts);
+                try
+                {
+                    Application.RunIdle();
+                }
+                finally
+                {
+                    Console.SetError(error);
+                }
                 Assert.Equal(1, dxdoc.PendingExtractions);
+                Assert.DoesNotContain("Unexpected return value", asserts.ToString());
 
                 TestHost.Drawing(b, "6");
                 Application.RunIdle();
@@ -267,6 +287,22 @@ namespace Tests
                 DxApplication.App().DocChanged -= handler;
                 doc.CloseAndDiscard();
             }
+        }
+
+        /// <summary>
+        /// Closing a drawing whose extraction is still pending leaves no timer on it.
+        /// </summary>
+        [Fact]
+        public void ClosingDropsThePendingTimer()
+        {
+            string folder = TestHost.Folder(), a = Path.Combine(folder, "A.dwg"), b = Path.Combine(folder, "B.dwg");
+            TestHost.Drawing(b, "5");
+            Handle table = MakeDx(a, a, b);
+            File.Delete(b);
+            Document doc = Open(a, table, out _, out _);
+            Assert.Single(doc.m_timers);
+            doc.CloseAndDiscard();
+            Assert.Empty(doc.m_timers);
         }
 
         /// <summary>
@@ -365,18 +401,6 @@ namespace Tests
             dxdoc = DxApplication.App().GetDocData(doc, false);
             monitor = dxdoc.LookupTableMonitor(doc.Database.GetObjectId(false, table, 0));
             return doc;
-        }
-
-        /// <summary>
-        /// Sets the price of the first DOOR reference, the first block reference in model space.
-        /// </summary>
-        private static void SetPrice(Database db, string price)
-        {
-            BlockReference door = null;
-            using (Transaction t = db.TransactionManager.StartTransaction())
-                foreach (ObjectId id in (BlockTableRecord)t.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead))
-                    door = door ?? t.GetObject(id, OpenMode.ForRead, true) as BlockReference;
-            TestHost.SetAttribute(door, price);
         }
 
         /// <summary>

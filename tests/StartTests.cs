@@ -107,22 +107,25 @@ namespace Tests
             MLeader leader, textLeader;
             using (Transaction trans = db.TransactionManager.StartTransaction())
             {
-                ObjectId block = TestHost.AddBlock(trans, db, "BUBBLE", "NUM", "NAME");
+                ObjectId block = TestHost.AddBlock(trans, db, "BUBBLE", "NUM", "NAME", "GONE");
                 DBDictionary nod = (DBDictionary)trans.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
                 leader = new MLeader { MLeaderStyle = nod.SetAt("*", new MLeaderStyle { ContentType = ContentType.BlockContent }), BlockContentId = block };
                 textLeader = new MLeader { MLeaderStyle = nod.SetAt("*", new MLeaderStyle { ContentType = ContentType.MTextContent }), BlockContentId = block };
                 BlockTableRecord ms = (BlockTableRecord)trans.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
                 ms.AppendEntity(leader);
                 ms.AppendEntity(textLeader);
-                int n = 0;
-                foreach (ObjectId def in (BlockTableRecord)trans.GetObject(block, OpenMode.ForRead))
-                    leader.SetBlockAttribute(def, new AttributeReference { TextString = (++n).ToString() });
+                ObjectId[] defs = ((BlockTableRecord)trans.GetObject(block, OpenMode.ForRead)).Cast<ObjectId>().ToArray();
+                leader.SetBlockAttribute(defs[0], new AttributeReference { TextString = "1" });
+                leader.SetBlockAttribute(defs[1], new AttributeReference { TextString = "2", MTextAttribute = new MText { Contents = "2\\P3" } });
+                // An erased definition is no column.
+                trans.GetObject(defs[2], OpenMode.ForWrite).Erase();
                 trans.Commit();
             }
 
             PropertyDescriptorCollection props = TypeManager.Instance[typeof(MLeader)].GetProperties(leader);
             Assert.Equal(new[] { "MLeaderAttribute.NUM", "MLeaderAttribute.NAME" }, Names(props, "MLeader"));
-            Assert.Equal("2", props["MLeaderAttribute.NAME"].GetValue(leader));
+            Assert.Equal("1", props["MLeaderAttribute.NUM"].GetValue(leader));
+            Assert.Equal("2\\P3", props["MLeaderAttribute.NAME"].GetValue(leader));
             Assert.Equal("Attribute", props["MLeaderAttribute.NUM"].Category);
             Assert.Empty(Names(TypeManager.Instance[typeof(MLeader)].GetProperties(textLeader), "MLeader"));
         }

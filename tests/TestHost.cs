@@ -149,6 +149,18 @@ namespace Tests
         }
 
         /// <summary>
+        /// Sets the price of the first DOOR reference, the first block reference in model space.
+        /// </summary>
+        public static void SetPrice(Database db, string price)
+        {
+            BlockReference door = null;
+            using (Transaction t = db.TransactionManager.StartTransaction())
+                foreach (ObjectId id in (BlockTableRecord)t.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead))
+                    door = door ?? t.GetObject(id, OpenMode.ForRead, true) as BlockReference;
+            SetAttribute(door, price);
+        }
+
+        /// <summary>
         /// Sets the text of the block reference's first attribute, in a committed transaction.
         /// </summary>
         public static void SetAttribute(BlockReference br, string text)

@@ -344,7 +344,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private ObjectId m_style;
         private ObjectId m_blockContentId;
         private List<ObjectId> m_attributeDefinitions = new List<ObjectId>();
-        private List<string> m_attributeTexts = new List<string>();
+        private List<AttributeReference> m_attributes = new List<AttributeReference>();
 
         public ObjectId MLeaderStyle { get { return m_style; } set { m_style = value; } }
         public ObjectId BlockContentId { get { return m_blockContentId; } set { m_blockContentId = value; } }
@@ -352,19 +352,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetBlockAttribute(ObjectId attributeDefinitionId, AttributeReference attribute)
         {
             m_attributeDefinitions.Add(attributeDefinitionId);
-            m_attributeTexts.Add(attribute.TextString);
+            m_attributes.Add(attribute);
         }
 
         /// <summary>
-        /// The leader's attribute for the block content's definition; the definition's text when unset.
+        /// The attribute last set for the block content's definition; one with the definition's text when unset.
         /// </summary>
         public AttributeReference GetBlockAttribute(ObjectId attributeDefinitionId)
         {
-            AttributeDefinition definition = (AttributeDefinition)attributeDefinitionId.Target;
             int index = m_attributeDefinitions.LastIndexOf(attributeDefinitionId);
+            if (index >= 0)
+                return m_attributes[index];
+            AttributeDefinition definition = (AttributeDefinition)attributeDefinitionId.Target;
             AttributeReference attribute = new AttributeReference();
             attribute.Tag = definition.Tag;
-            attribute.TextString = index < 0 ? definition.TextString : m_attributeTexts[index];
+            attribute.TextString = definition.TextString;
             return attribute;
         }
     }
@@ -418,7 +420,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
-        public IEnumerator GetEnumerator() { return m_records.GetEnumerator(); }
+        /// <summary>
+        /// Erased records are left out.
+        /// </summary>
+        public IEnumerator GetEnumerator() { return m_records.FindAll(id => !id.IsErased).GetEnumerator(); }
     }
 
     [Serializable]
@@ -447,7 +452,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             get
             {
-                foreach (ObjectId id in m_entities)
+                foreach (ObjectId id in this)
                     if (id.Target is AttributeDefinition)
                         return true;
                 return false;
@@ -474,7 +479,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
-        public IEnumerator GetEnumerator() { return m_entities.GetEnumerator(); }
+        /// <summary>
+        /// Erased entities are left out.
+        /// </summary>
+        public IEnumerator GetEnumerator() { return m_entities.FindAll(id => !id.IsErased).GetEnumerator(); }
 
         /// <summary>
         /// The xref's drawing, read from PathName once; null when the file isn't there.
