@@ -249,11 +249,7 @@ namespace Tests
         [Fact]
         public void AFailedExtractionIsRetriedWhenIdle()
         {
-            string folder = TestHost.Folder(), a = Path.Combine(folder, "A.dwg"), b = Path.Combine(folder, "B.dwg");
-            TestHost.Drawing(b, "5");
-            Handle table = MakeDx(a, a, b);
-            File.Move(b, b + ".away");
-            Document doc = Open(a, table, out DxDocument dxdoc, out DxTableMonitor monitor);
+            Document doc = OpenWithMissingDrawing(out string b, out DxDocument dxdoc, out DxTableMonitor monitor);
             int changed = 0;
             DxDocumentChangedEventHandler handler = (s, e) => changed += s == dxdoc ? 1 : 0;
             DxApplication.App().DocChanged += handler;
@@ -295,11 +291,7 @@ namespace Tests
         [Fact]
         public void ClosingDropsThePendingTimer()
         {
-            string folder = TestHost.Folder(), a = Path.Combine(folder, "A.dwg"), b = Path.Combine(folder, "B.dwg");
-            TestHost.Drawing(b, "5");
-            Handle table = MakeDx(a, a, b);
-            File.Delete(b);
-            Document doc = Open(a, table, out _, out _);
+            Document doc = OpenWithMissingDrawing(out _, out _, out _);
             Assert.Single(doc.m_timers);
             doc.CloseAndDiscard();
             Assert.Empty(doc.m_timers);
@@ -390,6 +382,20 @@ namespace Tests
         {
             string a = Path.Combine(TestHost.Folder(), "A.dwg");
             return Open(a, MakeDx(a, a), out dxdoc, out monitor);
+        }
+
+        /// <summary>
+        /// Opens a drawing whose table lists itself and B.dwg, which is moved away after the first
+        /// extraction, so that the extraction at opening fails and stays pending.
+        /// </summary>
+        private static Document OpenWithMissingDrawing(out string b, out DxDocument dxdoc, out DxTableMonitor monitor)
+        {
+            string folder = TestHost.Folder(), a = Path.Combine(folder, "A.dwg");
+            b = Path.Combine(folder, "B.dwg");
+            TestHost.Drawing(b, "5");
+            Handle table = MakeDx(a, a, b);
+            File.Move(b, b + ".away");
+            return Open(a, table, out dxdoc, out monitor);
         }
 
         /// <summary>
