@@ -407,8 +407,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         private ObjectId Find(string name)
         {
-            foreach (ObjectId id in m_records)
-                if (!id.IsErased && string.Equals(((SymbolTableRecord)id.Target).Name, name, StringComparison.OrdinalIgnoreCase))
+            foreach (ObjectId id in this)
+                if (string.Equals(((SymbolTableRecord)id.Target).Name, name, StringComparison.OrdinalIgnoreCase))
                     return id;
             return ObjectId.Null;
         }
