@@ -51,14 +51,16 @@ namespace Autodesk.AutoCAD.DataExtraction
                 List<string> tags = new List<string>(attcol.Count);
                 foreach (ObjectId attId in attcol)
                 {
-                    // Erased or invalid ids are skipped as the provider skips them, so the
-                    // suffix numbering matches the provider's.
+                    // Erased or invalid ids, and ids of other objects, are skipped as the provider
+                    // skips them, so the suffix numbering matches the provider's.
                     if (attId.IsValid == false || attId.IsErased ||
                         attId.IsEffectivelyErased == true)
                         continue;
 
                     AttributeReference attref = trans.GetObject(attId) as
                         AttributeReference;
+                    if (attref == null)
+                        continue;
 
                     string tag = BlockAttributePropertyProvider.GenerateUniqueTagName(
                         attref.Tag, tags);

@@ -226,12 +226,14 @@ namespace Autodesk.AutoCAD.DataExtraction
             string strTableName = GetHashCodeString(m_dxSettingStream);
             if (!m_ceOperator.IsTableExist(strTableName))
             {
+                m_ceOperator.CloseConnection();
                 return false;
             }
 
             ArrayList ceRecords = m_ceOperator.GetAllByDrawingName(m_fi.FullName.ToUpper(), strTableName);
             if (ceRecords == null || ceRecords.Count == 0)
             {
+                m_ceOperator.CloseConnection();
                 return false;
             }
 

@@ -84,6 +84,12 @@ namespace Autodesk.AutoCAD.DataExtraction
         private void GetDataFromFile(out Stream s, string filename, Stream stream)
         {
             ArrayList listXref;
+            // Without a type description there is no provider, and no data, as in the cache.
+            if (m_dataProvider == null)
+            {
+                s = null;
+                return;
+            }
             m_dataProvider.ExtractData(out s, filename, stream, out listXref);
         }
 

@@ -71,9 +71,10 @@ namespace Autodesk.AutoCAD.DataExtraction
                 using (Xrecord xr = (Xrecord)t.GetObject(id, true))
                 {
                     IDxFileReference fr = new DxFileReference(xr);
-                    // The reference is resolved against the process's current directory, not the
-                    // drawing's folder.
-                    string relative = fr.Resolve(System.Environment.CurrentDirectory);
+                    // The reference is resolved against the drawing's folder; an unsaved drawing has
+                    // none, so the current directory stands in.
+                    string relative = fr.Resolve(db.Filename.Length == 0 ? System.Environment.CurrentDirectory :
+                        System.IO.Path.GetDirectoryName(db.Filename));
 
                     return LoadData(relative);
                 }
@@ -156,7 +157,10 @@ namespace Autodesk.AutoCAD.DataExtraction
 
             // If the reference can't be written, nothing is added to the drawing.
             if (fr.FileOut(data) != ErrorStatus.OK)
+            {
+                data.Dispose();
                 return ObjectId.Null;
+            }
 
             // AcDataDictionary for Hacad by default.
             ObjectId dataDictID = DxDataManager.GetDxDataDictionary(db, true);

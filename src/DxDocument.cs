@@ -260,7 +260,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         if ( !tm.DxTable.IsNotificationEnabled || !tm.DxTable.IsNotificationActive )
           continue;
 
-        if ( bIncludeAutoUpdate || tm.DxTable.AutoUpdate )
+        if ( bIncludeAutoUpdate || !tm.DxTable.AutoUpdate )
         {
           dirtyList.Add(tm);
         }

@@ -74,11 +74,13 @@ namespace Autodesk.AutoCAD.DataExtraction
                                 if (attdef.Tag == m_tag)
                                 {
                                     //get the attribute reference here
-                                    AttributeReference attref = leader.GetBlockAttribute(blockAttId);
-                                    // Multiline attributes return the MText contents; single-line
-                                    // ones return the plain text string.
-                                    return attref.IsMTextAttribute ?
-                                        attref.MTextAttribute.Contents : attref.TextString;
+                                    using (AttributeReference attref = leader.GetBlockAttribute(blockAttId))
+                                    {
+                                        // Multiline attributes return the MText contents; single-line
+                                        // ones return the plain text string.
+                                        return attref.IsMTextAttribute ?
+                                            attref.MTextAttribute.Contents : attref.TextString;
+                                    }
 
                                 }
                             }

@@ -32,8 +32,8 @@ namespace Autodesk.AutoCAD.DataExtraction
                 }
             }
 
-            // Every other object reports its runtime Type rather than a string.
-            return component.GetType();
+            // Every other object reports the full name of its runtime type.
+            return component.GetType().FullName;
         }
 
         public override void SetValue(object component, object value)

@@ -83,16 +83,15 @@ namespace Tests
         }
 
         /// <summary>
-        /// A settings file reference stored in the working drawing loads the settings, resolved against the current folder.
+        /// A settings file reference stored in the working drawing loads the settings, resolved against the drawing's folder.
         /// </summary>
         [Fact]
         public void DrawingReferenceLoadsSettings()
         {
             string folder = TestHost.Folder();
             TestHost.Settings("/X/A.dwg").Save(Path.Combine(folder, "S.dxe"));
-            Database db = TestHost.Drawing(null);
+            Database db = TestHost.Drawing(Path.Combine(folder, "D.dwg"));
             Database working = HostApplicationServices.WorkingDatabase;
-            string current = Environment.CurrentDirectory;
             try
             {
                 HostApplicationServices.WorkingDatabase = db;
@@ -108,13 +107,11 @@ namespace Tests
                 Database other = TestHost.Drawing(null);
                 Assert.Same(other, DxDataManager.AddDxDataEntry(other, fr).Database);
 
-                Environment.CurrentDirectory = folder;
                 IDxExtractionSettings settings = DxDataManager.GetManager().LoadData(id);
                 Assert.Equal("/X/A.dwg", settings.DrawingList.Files[0].ToString());
             }
             finally
             {
-                Environment.CurrentDirectory = current;
                 HostApplicationServices.WorkingDatabase = working;
             }
         }
@@ -166,6 +163,7 @@ namespace Tests
             // A description that only names the extractor, as after its serialization, makes one.
             TypeDescription named = new TypeDescription { AssemblyName = typeof(DxDrawingDataExtractor).Assembly.FullName, TypeName = typeof(DxDrawingDataExtractor).FullName };
             Assert.Equal(ignored, Read(new CeCacheEngine().GetData(drawing, settings, named, true)));
+            Assert.Null(engine.GetData(drawing, settings, null, true));
 
             string first = Read(engine.GetData(drawing, settings, Td()));
             Assert.Equal(ignored, first);

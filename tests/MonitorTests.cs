@@ -61,7 +61,7 @@ namespace Tests
 
         /// <summary>
         /// An edit of a source block marks the table dirty, saves that in the drawing and raises
-        /// DocChanged; IsDirty(false) counts the table only with AutoUpdate on.
+        /// DocChanged; IsDirty(false) counts the table only with AutoUpdate off.
         /// </summary>
         [Fact]
         public void AnEditMarksTheTableDirty()
@@ -76,11 +76,11 @@ namespace Tests
                 Assert.True(DxTableWrapper.Create(monitor.Table).IsDirty);
                 Assert.NotEqual(0, changed);
                 Assert.Equal(new object[] { monitor }, dxdoc.DirtyList(true).ToArray());
-                Assert.False(dxdoc.IsDirty(false));
+                Assert.True(dxdoc.IsDirty(false));
 
                 monitor.DxTable.AutoUpdate = true;
                 monitor.DxTable.SaveDxData(DxTableWrapper.DxTableSaveOptions.dxSaveHeader);
-                Assert.True(dxdoc.IsDirty(false));
+                Assert.False(dxdoc.IsDirty(false));
             }
             finally
             {

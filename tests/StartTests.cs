@@ -166,7 +166,7 @@ namespace Tests
             Func<Entity, string, object> value = (e, name) => TypeManager.Instance[e.GetType()].GetProperties(e)[name].GetValue(e);
             Assert.Equal(new object[] { "DOOR", "GATE", "PDF Underlay", "Table", "Multileader" },
                 new[] { xref, dyn, pdf, table, leader }.Select(e => value(e, "AcDxObjectTypeName")));
-            Assert.Equal(new object[] { BlockReferenceTypeDescriptor.GetKeyName("XREF|DOOR"), BlockReferenceTypeDescriptor.GetKeyName("GATE"), typeof(PdfReference), typeof(Table) },
+            Assert.Equal(new object[] { BlockReferenceTypeDescriptor.GetKeyName("XREF|DOOR"), BlockReferenceTypeDescriptor.GetKeyName("GATE"), typeof(PdfReference).FullName, typeof(Table).FullName },
                 new[] { xref, dyn, pdf, table }.Select(e => value(e, "AcDxObjectTypeGlobalName")));
         }
 
