@@ -61,11 +61,11 @@ namespace Autodesk.AutoCAD.DataExtraction
         {
             get
             {
-                return m_nTimeStamp;
+                return m_strTimeStamp;
             }
             set
             {
-                m_nTimeStamp = value;
+                m_strTimeStamp = value;
             }
         }
         /// <summary>
@@ -87,7 +87,7 @@ namespace Autodesk.AutoCAD.DataExtraction
         private string m_strDrawingName;
         private string m_strXrefName;
         private int m_nSize;
-        private string m_nTimeStamp;
+        private string m_strTimeStamp;
         private byte[] m_CacheData;
     }
 }

@@ -62,7 +62,7 @@ namespace Autodesk.AutoCAD.DataExtraction
             ReturnValue ret = ReturnValue.Other;
             // True once s already holds freshly extracted data. The catch block then won't extract
             // a second time.
-            bool bException = false;
+            bool bDataExtracted = false;
 
             s = null;
 
@@ -76,7 +76,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                     try
                     {
                         GetDataFromFile(out s);
-                        bException = true;
+                        bDataExtracted = true;
                     }
                     catch (Exception)
                     {
@@ -137,7 +137,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                             try
                             {
                                 GetDataFromFile(out s);
-                                bException = true;
+                                bDataExtracted = true;
                             }
                             catch (Exception)
                             {
@@ -163,7 +163,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                         try
                         {
                             GetDataFromFile(out s);
-                            bException = true;
+                            bDataExtracted = true;
                         }
                         catch (Exception)
                         {
@@ -182,7 +182,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 if (e.Message != "errInGetDataFromFile")
                 {
                     // if no result, get it from file
-                    if (!bException)
+                    if (!bDataExtracted)
                     {
                         // Fallback for database errors. ret keeps whatever value was last set,
                         // which is Other if none was set.

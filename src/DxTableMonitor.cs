@@ -298,16 +298,16 @@ namespace Autodesk.AutoCAD.DataExtraction
                 // does not change the table's stored settings.
                 Template settings = Template.FromByteArray(m_dxTable.Template.ToByteArray());
                 
-                using (DrawingDataSet dataSettings = new DrawingDataSet(settings))
+                using (DrawingDataSet dataSet = new DrawingDataSet(settings))
                 {
-                    dataSettings.Extract(false); // don't create the report
+                    dataSet.Extract(false); // don't create the report
                     
                     // When Extract(false) leaves no report, a block report is built here, because
                     // BuildChangeTrackingTable below needs one.
-                    if(dataSettings.DataReport == null)
+                    if(dataSet.DataReport == null)
                     {
-                        DxBlockDataReport blockReport = new DxBlockDataReport(dataSettings);
-                        dataSettings.DataReport = blockReport;
+                        DxBlockDataReport blockReport = new DxBlockDataReport(dataSet);
+                        dataSet.DataReport = blockReport;
                         blockReport.Mode = DxBlockDataReport.ReportMode.FinalizeOutputPane;
                         blockReport.Update();
 
@@ -315,7 +315,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 
 					// Build both ExtractionTables and compare 
                     string lastUpdate = DataTableToString(m_dxTable.Template.ExtractSettings.TrackingTable),
-                        needExtraction = DataTableToString(dataSettings.DataReport.BuildChangeTrackingTable());
+                        needExtraction = DataTableToString(dataSet.DataReport.BuildChangeTrackingTable());
 
 					// The length check is only a quick exit; the string comparison alone decides
 					// the result.
