@@ -385,8 +385,6 @@ namespace Autodesk.AutoCAD.DataExtraction
 
             foreach (CacheEngine ce in records)
             {
-                byte[] b = null;
-
                 if (ce.XrefName == m_fi.FullName.ToUpper() && IsEqualTime(ce.FileTimeStamp, m_fi.LastWriteTimeUtc) &&
                     ce.DataSize == m_fi.Length)
                 {
@@ -407,9 +405,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                         }
                     }
 
-                    b = ce.CacheData;
-
-                    return b;
+                    return ce.CacheData;
                 }
             }
 

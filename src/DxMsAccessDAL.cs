@@ -173,10 +173,9 @@ namespace Autodesk.AutoCAD.DataExtraction
                     // write.
                     dr.Close();
 
-                    OleDbParameter sp = null;
                     // OLE DB binds parameters by position, so the name is only a placeholder for
                     // the single '?'.
-                    sp = new OleDbParameter("?", OleDbType.VarBinary);
+                    OleDbParameter sp = new OleDbParameter("?", OleDbType.VarBinary);
                     sp.Direction = ParameterDirection.Input;
                     sp.Value = bytes;
 

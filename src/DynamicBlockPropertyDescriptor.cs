@@ -67,7 +67,7 @@ namespace Autodesk.AutoCAD.DataExtraction
                 // never goes out of range.
                 if (m_lastIndex >= end)
                     m_lastIndex = 0;
-                DynamicBlockReferenceProperty dbrp = col[m_lastIndex] as DynamicBlockReferenceProperty;
+                DynamicBlockReferenceProperty dbrp = col[m_lastIndex];
                 if (dbrp.PropertyName == m_name)
                 {
                     // A matching property that is hidden on this instance gives null rather than

@@ -292,7 +292,7 @@ namespace Autodesk.AutoCAD.DataExtraction
 			{
 				return ObjectId.Null.Handle;
 			}
-			ResultBuffer rb = ((DBObject)btr).GetXDataForApplication("AcDbBlockRepBTag");
+			ResultBuffer rb = btr.GetXDataForApplication("AcDbBlockRepBTag");
 			if(rb == null)
 			{
 				return ObjectId.Null.Handle;
