@@ -407,7 +407,7 @@ namespace Autodesk.AutoCAD.DataExtraction
       ObjectIdCollection ids = new ObjectIdCollection();
 
       Database mainDb = m_doc.Database;
-      using (ReadOnlyTransaction sts = new ReadOnlyTransaction(mainDb))
+      using (ReadOnlyTransaction trans = new ReadOnlyTransaction(mainDb))
       {
         // Get the erased DxTable block ref IDs in the Document database
         foreach (DxTableMonitor tm in m_tableMonitorMap.Values)
@@ -421,7 +421,7 @@ namespace Autodesk.AutoCAD.DataExtraction
           {
             DebugUtil.Assert(tm.DxTable.Table.IsErased, "AcDx: Expected table ID to be erased");
             // The second argument opens the object even though it is erased.
-            using (Table tableBlockRef = (Table) sts.GetObject(tm.DxTable.Table, true))
+            using (Table tableBlockRef = (Table) trans.GetObject(tm.DxTable.Table, true))
             {
               DebugUtil.Assert(tableBlockRef != null);
               if (tableBlockRef != null)
@@ -438,7 +438,7 @@ namespace Autodesk.AutoCAD.DataExtraction
           {
             foreach (ObjectId dxTableBlockRecordId in dxTableBlockRecordIds)
             {
-              using (BlockTableRecord btr = (BlockTableRecord) sts.GetObject(dxTableBlockRecordId))
+              using (BlockTableRecord btr = (BlockTableRecord) trans.GetObject(dxTableBlockRecordId))
               {
                 if (btr == null)
                   continue;
